@@ -137,6 +137,8 @@ namespace VhdDotNet
             {
                 NativeMethods.VhdClose(this._hVhd);
             }
+            this._VdiskType = VdiskType.Unknown;
+            this._hVhd = IntPtr.Zero;
         }
 
         /// <summary>
@@ -173,9 +175,48 @@ namespace VhdDotNet
                 {
                     throw new NotSupportedException("Cannot seek past end of VHD.");
                 }
-                this._Position += offset;
+                this._Position = this._Length + offset;
             }
             return this._Position;
+        }
+
+        /// <summary>
+        /// Reads at the position, never past the end, and moves the position by what was read.
+        /// </summary>
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (this._Position >= this._Length)
+            {
+                return 0;
+            }
+            count = (int)Math.Min(count, this._Length - this._Position);
+            int num = 0;
+            if (this._VdiskType == VdiskType.VMDK)
+            {
+                num = NativeMethods.VmdkRead(this._hVhd, this._Position, buffer, offset, count);
+            }
+            else if (this._VdiskType == VdiskType.VHD)
+            {
+                num = NativeMethods.VhdRead(this._hVhd, this._Position, buffer, offset, count);
+            }
+            this._Position += num;
+            return num;
+        }
+
+        /// <summary>
+        /// A VMDK is opened read-only here, so only a VHD is written.
+        /// </summary>
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            if (this._VdiskType == VdiskType.VMDK)
+            {
+                throw new NotSupportedException("Writing a VMDK is not supported.");
+            }
+            else if (this._VdiskType == VdiskType.VHD)
+            {
+                NativeMethods.VhdWrite(this._hVhd, this._Position, buffer, offset, count);
+                this._Position += count;
+            }
         }
 
         public override void SetLength(long value)
@@ -204,6 +245,14 @@ namespace VhdDotNet
             get
             {
                 return true;
+            }
+        }
+
+        public override long Length
+        {
+            get
+            {
+                return this._Length;
             }
         }
 
@@ -248,6 +297,17 @@ namespace VhdDotNet
                 // styles end with all three fields set.
                 this._Folder = System.IO.Path.GetDirectoryName(this._Path);
                 this._Name = System.IO.Path.GetFileName(this._Path);
+            }
+            // The type is set only after the open succeeds, so a failed open closes nothing.
+            if (string.Equals(System.IO.Path.GetExtension(this._Path), ".vmdk", StringComparison.OrdinalIgnoreCase))
+            {
+                this._hVhd = NativeMethods.VmdkOpen(this._Path, this._Access, this._Share, this._Options, out this._Length);
+                this._VdiskType = VdiskType.VMDK;
+            }
+            else
+            {
+                this._hVhd = NativeMethods.VhdOpen(this._Path, this._Access, this._Share, this._Options, out this._Length);
+                this._VdiskType = VdiskType.VHD;
             }
         }
 

@@ -27,25 +27,33 @@ namespace VhdDotNet
             return GCHandle.ToIntPtr(GCHandle.Alloc(disk));
         }
 
+        private static SparseStream Content(IntPtr hVhd)
+        {
+            return ((DiscUtils.Vhd.Disk)GCHandle.FromIntPtr(hVhd).Target).Content;
+        }
+
         public static int VhdRead(IntPtr hVhd, long Position, byte[] buffer, int offset, int count)
         {
-            SparseStream content = ((DiscUtils.Vhd.Disk)GCHandle.FromIntPtr(hVhd).Target).Content;
+            SparseStream content = Content(hVhd);
             content.Position = Position;
             return content.Read(buffer, offset, count);
         }
 
         public static void VhdWrite(IntPtr hVhd, long Position, byte[] buffer, int offset, int count)
         {
-            SparseStream content = ((DiscUtils.Vhd.Disk)GCHandle.FromIntPtr(hVhd).Target).Content;
+            SparseStream content = Content(hVhd);
             content.Position = Position;
             content.Write(buffer, offset, count);
         }
 
         public static void VhdFlush(IntPtr hVhd)
         {
-            ((DiscUtils.Vhd.Disk)GCHandle.FromIntPtr(hVhd).Target).Content.Flush();
+            Content(hVhd).Flush();
         }
 
+        /// <summary>
+        /// Disposes the disk that the handle holds, then frees the handle.
+        /// </summary>
         public static void VhdClose(IntPtr hVhd)
         {
             GCHandle handle = GCHandle.FromIntPtr(hVhd);
@@ -67,9 +75,7 @@ namespace VhdDotNet
 
         public static void VmdkClose(IntPtr hVmdk)
         {
-            GCHandle handle = GCHandle.FromIntPtr(hVmdk);
-            ((IDisposable)handle.Target).Dispose();
-            handle.Free();
+            VhdClose(hVmdk);
         }
 
         /// <summary>

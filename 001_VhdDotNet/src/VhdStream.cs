@@ -236,7 +236,7 @@ namespace VhdDotNet
         {
             get
             {
-                return true;
+                return (this._Access & FileAccess.Write) != 0;
             }
         }
 

@@ -14,7 +14,7 @@ internal static unsafe class Module1
     /// <summary>
     /// NativeRecord's copy: the 4 bytes of *_Right into *_Left.
     /// </summary>
-    public static void li(NativeRecord* _Left, NativeRecord* _Right)
+    public static void CopyNativeRecord(NativeRecord* _Left, NativeRecord* _Right)
     {
         *(int*)_Left = *(int*)_Right;
     }
@@ -22,7 +22,7 @@ internal static unsafe class Module1
     /// <summary>
     /// NativeRecord's release: *_This cleared to zeros.
     /// </summary>
-    public static void lj(NativeRecord* _This)
+    public static void ReleaseNativeRecord(NativeRecord* _This)
     {
         *(int*)_This = 0;
     }

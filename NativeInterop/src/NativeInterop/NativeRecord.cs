@@ -17,13 +17,13 @@ namespace NativeInterop
         [SpecialName]
         public static unsafe void Copy(NativeRecord* _Left, NativeRecord* _Right)
         {
-            Module1.li(_Left, _Right);
+            Module1.CopyNativeRecord(_Left, _Right);
         }
 
         [SpecialName]
         public static unsafe void Release(NativeRecord* _This)
         {
-            Module1.lj(_This);
+            Module1.ReleaseNativeRecord(_This);
         }
     }
 }

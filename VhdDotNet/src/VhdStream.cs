@@ -26,15 +26,15 @@ namespace VhdDotNet
             this._Access = Access;
             this._Share = Share;
             this._Options = Options;
-            bool flag = false;
+            bool initialized = false;
             try
             {
                 this.Init();
-                flag = true;
+                initialized = true;
             }
             finally
             {
-                if (!flag)
+                if (!initialized)
                 {
                     base.Dispose(true);
                 }
@@ -50,17 +50,17 @@ namespace VhdDotNet
             this._Access = FileAccess.Read;
             this._Share = FileShare.None;
             this._Options = FileOptions.Asynchronous;
-            // The flag is set only after Init returns, so the finally block disposes only when
+            // initialized is set only after Init returns, so the finally block disposes only when
             // Init has thrown.
-            bool flag = false;
+            bool initialized = false;
             try
             {
                 this.Init();
-                flag = true;
+                initialized = true;
             }
             finally
             {
-                if (!flag)
+                if (!initialized)
                 {
                     base.Dispose(true);
                 }
@@ -78,15 +78,15 @@ namespace VhdDotNet
             this._Access = Access;
             this._Share = Share;
             this._Options = Options;
-            bool flag = false;
+            bool initialized = false;
             try
             {
                 this.Init();
-                flag = true;
+                initialized = true;
             }
             finally
             {
-                if (!flag)
+                if (!initialized)
                 {
                     base.Dispose(true);
                 }
@@ -100,15 +100,15 @@ namespace VhdDotNet
             this._Access = FileAccess.Read;
             this._Share = FileShare.None;
             this._Options = FileOptions.Asynchronous;
-            bool flag = false;
+            bool initialized = false;
             try
             {
                 this.Init();
-                flag = true;
+                initialized = true;
             }
             finally
             {
-                if (!flag)
+                if (!initialized)
                 {
                     base.Dispose(true);
                 }

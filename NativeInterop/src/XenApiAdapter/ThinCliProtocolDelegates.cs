@@ -12,9 +12,9 @@ namespace XenApiAdapter
     {
         private int Result_;
 
-        public ExitException(int i)
+        public ExitException(int exitCode)
         {
-            Result_ = i;
+            Result_ = exitCode;
         }
 
 

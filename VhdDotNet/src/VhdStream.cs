@@ -190,17 +190,17 @@ namespace VhdDotNet
                 return 0;
             }
             count = (int)Math.Min(count, this._Length - this._Position);
-            int num = 0;
+            int read = 0;
             if (this._VdiskType == VdiskType.VMDK)
             {
-                num = NativeMethods.VmdkRead(this._hVhd, this._Position, buffer, offset, count);
+                read = NativeMethods.VmdkRead(this._hVhd, this._Position, buffer, offset, count);
             }
             else if (this._VdiskType == VdiskType.VHD)
             {
-                num = NativeMethods.VhdRead(this._hVhd, this._Position, buffer, offset, count);
+                read = NativeMethods.VhdRead(this._hVhd, this._Position, buffer, offset, count);
             }
-            this._Position += num;
-            return num;
+            this._Position += read;
+            return read;
         }
 
         /// <summary>
